@@ -125,9 +125,7 @@ namespace AVGOMDFcbk2
                 byte[] by = new byte[4096];
                 int osize;
                 long lTemp =0;
-                // File.OpenWrite does not truncate. An older, longer file keeps its trailing bytes
-                // beyond the new content.
-                using (FileStream file = File.OpenWrite(sDesfile))
+                using (FileStream file = File.Create(sDesfile))
                 {
                     while ((osize = s.Read(by, 0, by.Length)) > 0)
                     {
@@ -192,10 +190,11 @@ namespace AVGOMDFcbk2
             int ntime = 45 * 1000;
             IntPtr nptime = (IntPtr)ntime;
             // Option 6 is applied to the WinINet process default handle with a 45-second value.
-            // HttpWebRequest below does not use WinINet.
+            // HttpWebRequest below does not use WinINet, so it gets the value as its own timeout.
             InternetSetOption(IntPtr.Zero, 6, nptime, Marshal.SizeOf(nptime));
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(sUrl.ToString());
+            request.Timeout = ntime;
 
             request.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64; rv:10.0.2) Gecko/20100101 Firefox/10.0.2";
             request.Credentials = new NetworkCredential("username", "password", "domain");
