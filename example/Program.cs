@@ -39,12 +39,12 @@ namespace AVGOMDFcbk2.Example
             Thread[] threads = new Thread[2];
             for (int i = 0; i < threads.Length; i++)
             {
-                int number = i;
+                int iSegment = i;
                 // A segment of length 0 has nothing to fetch, and would wait for a length
                 threads[i] = new Thread(() =>
                 {
-                    if (lSegment[number] > 0)
-                        dl.Download1TaskOrGetLength(sInifile, "task", (number + 1).ToString(), (char*)sTransData[number], (char*)pExit);
+                    if (lSegment[iSegment] > 0)
+                        dl.Download1TaskOrGetLength(sInifile, "task", (iSegment + 1).ToString(), (char*)sTransData[iSegment], (char*)pExit);
                 });
                 threads[i].Start();
             }
