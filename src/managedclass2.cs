@@ -117,10 +117,10 @@ namespace AVGOMDFcbk2
                 {
                     tempRequest.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64; rv:10.0.2) Gecko/20100101 Firefox/10.0.2";
                 }
-                HttpWebResponse httpWebResponse = (HttpWebResponse)tempRequest.GetResponse();
+                using HttpWebResponse httpWebResponse = (HttpWebResponse)tempRequest.GetResponse();
                 long totalLength = httpWebResponse.ContentLength;
 
-                Stream s = httpWebResponse.GetResponseStream();
+                using Stream s = httpWebResponse.GetResponseStream();
 
                 byte[] by = new byte[4096];
                 int osize;
@@ -188,10 +188,10 @@ namespace AVGOMDFcbk2
 
             //设置http timeout
             int ntime = 45 * 1000;
-            IntPtr nptime = (IntPtr)ntime;
+            IntPtr nptime = (IntPtr)(&ntime);
             // Option 6 is applied to the WinINet process default handle with a 45-second value.
             // HttpWebRequest below does not use WinINet, so it gets the value as its own timeout.
-            InternetSetOption(IntPtr.Zero, 6, nptime, Marshal.SizeOf(nptime));
+            InternetSetOption(IntPtr.Zero, 6, nptime, sizeof(int));
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(sUrl.ToString());
             request.Timeout = ntime;
@@ -200,10 +200,10 @@ namespace AVGOMDFcbk2
             request.Credentials = new NetworkCredential("username", "password", "domain");
 
             if (!sThread.Equals(""))
-                request.AddRange(Convert.ToInt32(lenNeed + lBeginPoint));//指定开始字节
+                request.AddRange(lenNeed + lBeginPoint);//指定开始字节
 
-            HttpWebResponse webResponse = (HttpWebResponse)request.GetResponse();
-            Stream stream = webResponse.GetResponseStream();
+            using HttpWebResponse webResponse = (HttpWebResponse)request.GetResponse();
+            using Stream stream = webResponse.GetResponseStream();
             long totalLength = webResponse.ContentLength;
 
             // In length-only mode, this returns the Content-Length without reading the body, and
@@ -237,9 +237,8 @@ namespace AVGOMDFcbk2
                         System.Threading.Thread.Sleep(200);
 
                     // While the shared file length reads as 0, this waits in 200 ms steps and does
-                    // not write. It never gives up on its own, so it stops only once the caller
-                    // stores a non-zero length.
-                    while (lFileOnlen == 0)
+                    // not write, until the caller stores a non-zero length or sets pExit to "1".
+                    while (lFileOnlen == 0 && new string(pExit) != "1")
                     {
                         result = new string(sTransData);
                         sResult = Regex.Split(result, sPattern, RegexOptions.IgnoreCase);
@@ -247,7 +246,8 @@ namespace AVGOMDFcbk2
                         if (lFileOnlen == 0)
                             System.Threading.Thread.Sleep(200);
                     }
-
+                    if (lFileOnlen == 0)
+                        break;
 
                     // Clamps the final write so the segment never runs past the shared file
                     // length. Example: begin point 900, 4096 bytes read, length 1000, so only 100

@@ -187,17 +187,23 @@ namespace AVGOMDFcbk2.Tests
         }
 
         [Fact]
-        public unsafe void ZeroLengthWaitsUntilTheCallerStoresIt()
+        public unsafe void ZeroLengthWaitsUntilTheCallerStoresItOrExits()
         {
             string sIni = WriteTask("data");
             // "00000" reads as 0; one stored character turns it into 50000
             IntPtr trans = (IntPtr)Buffer("50000,0,00000,0,1");
             IntPtr exit = (IntPtr)Buffer("0");
+            IntPtr stopTrans = (IntPtr)Buffer("50000,0,00000,0,1");
+            IntPtr stop = (IntPtr)Buffer("0");
             Thread download = new Thread(() => m_dl.Download1TaskOrGetLength(sIni, "task", "1", (char*)trans, (char*)exit));
+            Thread stopped = new Thread(() => m_dl.Download1TaskOrGetLength(sIni, "task", "1", (char*)stopTrans, (char*)stop)) { IsBackground = true };
             download.Start();
+            stopped.Start();
 
             Thread.Sleep(1000);
-            Assert.True(download.IsAlive);
+            Assert.True(download.IsAlive && stopped.IsAlive);
+            ((char*)stop)[0] = '1';
+            Assert.True(stopped.Join(10000));
             ((char*)trans)[8] = '5';
 
             Assert.True(download.Join(10000));
