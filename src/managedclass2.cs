@@ -118,8 +118,6 @@ namespace AVGOMDFcbk2
                     tempRequest.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64; rv:10.0.2) Gecko/20100101 Firefox/10.0.2";
                 }
                 using HttpWebResponse httpWebResponse = (HttpWebResponse)tempRequest.GetResponse();
-                long totalLength = httpWebResponse.ContentLength;
-
                 using Stream s = httpWebResponse.GetResponseStream();
 
                 byte[] by = new byte[4096];
@@ -159,12 +157,11 @@ namespace AVGOMDFcbk2
             long iTotal = 0;
             long lenNeed = 0;
             long lBeginPoint = 0;
-            long lFileOnlen = 0; ;
+            long lFileOnlen = 0;
             long number = 0;
 
             StringBuilder sUrl = new StringBuilder(1000);
             StringBuilder sFilename = new StringBuilder(200);
-            StringBuilder retval = new StringBuilder(100);
 
             GetPrivateProfileString(sSection, "dlurl", "", sUrl, 1000, sInifile);
             GetPrivateProfileString(sSection, "filename", "", sFilename, 200, sInifile);
