@@ -185,10 +185,9 @@ namespace AVGOMDFcbk2
 
             //设置http timeout
             int ntime = 45 * 1000;
-            IntPtr nptime = (IntPtr)(&ntime);
             // Option 6 is applied to the WinINet process default handle with a 45-second value.
             // HttpWebRequest below does not use WinINet, so it gets the value as its own timeout.
-            InternetSetOption(IntPtr.Zero, 6, nptime, sizeof(int));
+            InternetSetOption(IntPtr.Zero, 6, (IntPtr)(&ntime), sizeof(int));
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(sUrl.ToString());
             request.Timeout = ntime;
@@ -261,9 +260,7 @@ namespace AVGOMDFcbk2
                     // Marshal.Copy writes no terminating null, so a result shorter than the
                     // previous text leaves old characters after it.
                     result = String.Format("{0:F0},{1:F0},{2:F0},{3:F0},{4:F0}", iTotal, lenNeed, lFileOnlen, lBeginPoint, number);
-                    char[] tp = result.ToCharArray();
-                    IntPtr tmpp = (IntPtr)sTransData;
-                    Marshal.Copy(tp, 0, tmpp, result.Length);
+                    Marshal.Copy(result.ToCharArray(), 0, (IntPtr)sTransData, result.Length);
 
                     result = new string(pExit);
                     // Stops when the caller sets pExit to exactly "1" or the segment reaches the
