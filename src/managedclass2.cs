@@ -163,8 +163,8 @@ namespace AVGOMDFcbk2
             StringBuilder sUrl = new StringBuilder(1000);
             StringBuilder sFilename = new StringBuilder(200);
 
-            GetPrivateProfileString(sSection, "dlurl", "", sUrl, 1000, sInifile);
-            GetPrivateProfileString(sSection, "filename", "", sFilename, 200, sInifile);
+            GetPrivateProfileString(sSection, "dlurl", "", sUrl, sUrl.Capacity, sInifile);
+            GetPrivateProfileString(sSection, "filename", "", sFilename, sFilename.Capacity, sInifile);
 
             string sPattern = ",";
             string result = new string(sTransData);
